@@ -268,7 +268,7 @@ public class SPCWizard : MonoBehaviour
         var qcContents = GetModelQCPaths();
 
         //return early if user closes window
-        if(qcPath.Count() == 0)
+        if(qcContents.Count() == 0)
         {
             return;
         }
@@ -572,10 +572,11 @@ public class SPCWizard : MonoBehaviour
             // Doubled braces in the format string write single literal braces.
             line = string.Format("{0}{{", pos2);         buffer.Add(line);
 
-            // The template path is written as the rules folder followed by the rule's relative
-            // qcpath, which is the inverse of the strip done when reading.
+            // The template path is written as the rules folder without its leading backslash
+            // followed by the rule's relative qcpath, which is the inverse of the strip done when
+            // reading.
             line = string.Format("{0}{0}\"qc_template_path\"{0}\"{1}{2}\"",
-                pos2, spcPath, rule.qcpath);
+                pos2, spcPath.Substring(1), rule.qcpath);
             buffer.Add(line);
 
             line = string.Format("{0}{0}\"cluster_limit\"{0}\"{1}\"",
@@ -801,14 +802,14 @@ public class SPCWizard : MonoBehaviour
 
             var line = lines[pos++].Trim(charToTrim1);
 
-            // A bare closing brace ends the texture group block; the opening brace line is skipped
-            // because it does not start with a brace followed by names.
+            // A bare closing brace ends the texture group block; the bare opening brace line is
+            // skipped, as only a skin row has names after its brace.
             if (line.Equals("}"))
             {
                 break;
             }
 
-            if (line.StartsWith("{"))
+            if (line.StartsWith("{") && !line.Equals("{"))
             {
                 line = line.Trim(charToTrim2).Trim(charToTrim1);
                 rule.skins.Add(line);

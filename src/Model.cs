@@ -1,0 +1,6 @@
+public class Model
+{
+    public string name = "";
+    public string cdmaterials = "";
+    public string surfaceprop = "";
+}
