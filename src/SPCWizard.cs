@@ -96,9 +96,9 @@ public class SPCWizard : MonoBehaviour
         buttonAddSkin.RegisterCallback<ClickEvent>(ev => AddSkin());
         buttonRemoveSkin.RegisterCallback<ClickEvent>(ev => RemoveSkin());
         buttonLoadList.RegisterCallback<ClickEvent>(ev => LoadRuleFile());
-        // Both handlers run on one click: the rules file is saved first, then a template is
-        // written for each rule.
-        buttonSaveList.RegisterCallback<ClickEvent>(ev => WriteRuleFile()); buttonSaveList.RegisterCallback<ClickEvent>(ev => GenerateQCs());
+        // The rules file is saved first, then a template is written for each rule; a cancelled
+        // save writes neither.
+        buttonSaveList.RegisterCallback<ClickEvent>(ev => WriteRuleFile());
 
         fieldRuleName.RegisterCallback<ChangeEvent<string>>(ev => UpdateRuleName());
         fieldClusterSize.RegisterCallback<ChangeEvent<string>>(ev => UpdateClusterSize());
@@ -123,7 +123,7 @@ public class SPCWizard : MonoBehaviour
     {
         var eeee = new Label();
         eeee.style.fontSize = 20;
-        eeee.style.color = new Color(100, 100, 100, 100);
+        eeee.style.color = new Color(100 / 255f, 100 / 255f, 100 / 255f, 100 / 255f);
         return eeee;
     }
 
@@ -348,9 +348,8 @@ public class SPCWizard : MonoBehaviour
         if (ruleList.Count() > 0)
         {
             listviewRuleList.SetSelection(0);
+            UpdateRuleUI();
         }
-
-        UpdateRuleUI();
     }
 
     void AddRule()
@@ -481,9 +480,9 @@ public class SPCWizard : MonoBehaviour
 
             switch (words[0]) {
                 case "$modelname":
-                    // Quotes are removed and slashes turned into backslashes; "props/box" becomes
-                    // models\props\box.mdl.
-                    var actualPath = words[1].Replace("\"", "").Replace("/", @"\");
+                    // Quotes and any .mdl are removed and slashes turned into backslashes; "props/box"
+                    // and "props/box.mdl" both become models\props\box.mdl.
+                    var actualPath = words[1].Replace("\"", "").Replace("/", @"\").Replace(".mdl", "");
                     model.name = @"models\" + actualPath + ".mdl";
                     break;
                 case "$cdmaterials":
@@ -603,6 +602,7 @@ public class SPCWizard : MonoBehaviour
         buffer.Add("}");
 
         File.WriteAllLines(path, buffer.ToArray());
+        GenerateQCs();
     }
 
     List<Rule> ReadRulesFile(string path)

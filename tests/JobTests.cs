@@ -20,7 +20,7 @@ public class JobTests : IDisposable
         Directory.CreateDirectory(rules);
         Directory.CreateDirectory(dir + "/content/csgo");
         File.WriteAllText(dir + "/content/csgo/a.qc", "$modelname \"props/a\"\n$surfaceprop \"wood\"\n");
-        File.WriteAllText(dir + "/content/csgo/b.qc", "$modelname \"props/b\"\n$cdmaterials \"models/props/\"\n$surfaceprop \"metal\"\n");
+        File.WriteAllText(dir + "/content/csgo/b.qc", "$modelname \"props/b.mdl\"\n$cdmaterials \"models/props/\"\n$surfaceprop \"metal\"\n");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir + "/config");
     }
 
@@ -108,6 +108,7 @@ public class JobTests : IDisposable
         var screen = RunOnRule("click buttonAddModel", "a.qc|b.qc", "click buttonAddModel", "",
             "select listviewModels 0", "click buttonRemoveModel");
         Assert.Contains(@"Select a .qc file [" + Win(game) + @"\..\..\content\csgo]", output);
+        Assert.Contains("listviewModels:\n  - models\\props\\a.mdl\n  - models\\props\\b.mdl\n", output);
         Assert.Contains("fieldCDMaterials: models\\props\\\nfieldSurfaceprop: wood\n", screen);
         Assert.Contains("listviewModels:\n  * models\\props\\b.mdl\nbuttonAddModel", screen);
     }
@@ -126,6 +127,7 @@ public class JobTests : IDisposable
     {
         Run("click buttonBrowseGamePath", game, "click buttonAddRule", "click buttonSaveList", "");
         Assert.False(File.Exists(rules + "/spcombinerules.txt"));
+        Assert.False(Directory.Exists(rules + "/spcwizard"));
 
         RunOnRule("type fieldRuleName box", "type fieldClusterSize 4", "click buttonAddModel", "b.qc",
             "click buttonAddSkin", "crate.vmt", "click buttonAddRule", "select listviewRuleList 1",
