@@ -121,10 +121,10 @@ public class SPCWizard : MonoBehaviour
 
     VisualElement makeItem()
     {
-        var eeee = new Label();
-        eeee.style.fontSize = 20;
-        eeee.style.color = new Color(100 / 255f, 100 / 255f, 100 / 255f, 100 / 255f);
-        return eeee;
+        var label = new Label();
+        label.style.fontSize = 20;
+        label.style.color = new Color(100 / 255f, 100 / 255f, 100 / 255f, 100 / 255f);
+        return label;
     }
 
     void GetGamePath()
@@ -354,9 +354,9 @@ public class SPCWizard : MonoBehaviour
 
     void AddRule()
     {
-        var eeee = new Rule("new_rule");
-        eeee.qcpath = QCPath(eeee.name);
-        ruleList.Add(eeee);
+        var rule = new Rule("new_rule");
+        rule.qcpath = QCPath(rule.name);
+        ruleList.Add(rule);
         listviewRuleList.Refresh();
         Debug.Log("add");
     }
@@ -456,9 +456,9 @@ public class SPCWizard : MonoBehaviour
         fieldRuleName.visible = true;
     }
 
-    void DebugIEnumerable(System.Collections.IEnumerable bruh)
+    void DebugIEnumerable(System.Collections.IEnumerable items)
     {
-        foreach (var i in bruh)
+        foreach (var i in items)
         {
             Debug.Log(i.ToString());
         }
@@ -551,7 +551,7 @@ public class SPCWizard : MonoBehaviour
             return;
         }
 
-        string pos2 = "    ";
+        string indent = "    ";
         List<string> buffer = new List<string>();
 
         buffer.Add("\"combine rules\"");
@@ -566,37 +566,37 @@ public class SPCWizard : MonoBehaviour
             }
 
             buffer.Add("");
-            var line = string.Format("{0}\"{1}\"", pos2, rule.name);
+            var line = string.Format("{0}\"{1}\"", indent, rule.name);
             buffer.Add(line);
             // Doubled braces in the format string write single literal braces.
-            line = string.Format("{0}{{", pos2);         buffer.Add(line);
+            line = string.Format("{0}{{", indent);         buffer.Add(line);
 
             // The template path is written as the rules folder without its leading backslash
             // followed by the rule's relative qcpath, which is the inverse of the strip done when
             // reading.
             line = string.Format("{0}{0}\"qc_template_path\"{0}\"{1}{2}\"",
-                pos2, spcPath.Substring(1), rule.qcpath);
+                indent, spcPath.Substring(1), rule.qcpath);
             buffer.Add(line);
 
             line = string.Format("{0}{0}\"cluster_limit\"{0}\"{1}\"",
-                pos2, rule.clusterSize);
+                indent, rule.clusterSize);
             buffer.Add(line);
 
             line = string.Format("{0}{0}\"distance_limit\"{0}\"{1}\"",
-                pos2, rule.distance);
+                indent, rule.distance);
             buffer.Add(line);
 
-            line = string.Format("{0}{0}\"peers\"", pos2);   buffer.Add(line);
-            line = string.Format("{0}{0}{{", pos2);          buffer.Add(line);
+            line = string.Format("{0}{0}\"peers\"", indent);   buffer.Add(line);
+            line = string.Format("{0}{0}{{", indent);          buffer.Add(line);
             foreach (var model in rule.peers)
             {
                 //"path"        ""
-                line = (pos2 + pos2 + pos2 + "\"" + model + "\"" + pos2 + "\"\"").Replace("\\", "/");
+                line = (indent + indent + indent + "\"" + model + "\"" + indent + "\"\"").Replace("\\", "/");
                 buffer.Add(line);
             }
 
-            line = string.Format("{0}{0}}}", pos2);          buffer.Add(line);
-            line = string.Format("{0}}}", pos2);             buffer.Add(line);
+            line = string.Format("{0}{0}}}", indent);          buffer.Add(line);
+            line = string.Format("{0}}}", indent);             buffer.Add(line);
 
         }
         buffer.Add("}");
@@ -607,7 +607,7 @@ public class SPCWizard : MonoBehaviour
 
     List<Rule> ReadRulesFile(string path)
     {
-        List<Rule> ruleList2 = new List<Rule>();
+        List<Rule> rules = new List<Rule>();
 
         var lines = File.ReadAllLines(path);
         for (int i=0; i < lines.Count(); i++) {
@@ -645,7 +645,7 @@ public class SPCWizard : MonoBehaviour
 
                 if (entry[0].Equals("}"))
                 {
-                    ruleList2.Add(rule);
+                    rules.Add(rule);
                     break;
                 }
 
@@ -690,7 +690,7 @@ public class SPCWizard : MonoBehaviour
 
         }
 
-        return ruleList2;
+        return rules;
     }
 
     List<string> ReadKeyValue(string line)
@@ -797,10 +797,10 @@ public class SPCWizard : MonoBehaviour
         while (true)
         {
 
-            char[] charToTrim1 = { ' ', '\t' };
-            char[] charToTrim2 = { '{', '}' };
+            char[] whitespace = { ' ', '\t' };
+            char[] braces = { '{', '}' };
 
-            var line = lines[pos++].Trim(charToTrim1);
+            var line = lines[pos++].Trim(whitespace);
 
             // A bare closing brace ends the texture group block; the bare opening brace line is
             // skipped, as only a skin row has names after its brace.
@@ -811,7 +811,7 @@ public class SPCWizard : MonoBehaviour
 
             if (line.StartsWith("{") && !line.Equals("{"))
             {
-                line = line.Trim(charToTrim2).Trim(charToTrim1);
+                line = line.Trim(braces).Trim(whitespace);
                 rule.skins.Add(line);
             }
         }
