@@ -10,7 +10,7 @@ public class SPCWizard : MonoBehaviour
 {
     string defaultGamePath = @"C:\Program Files (x86)\Steam\steamapps\common\Counter-Strike Global Offensive\csgo";
     string spcPath = @"\scripts\hammer\spcombinerules";
-    string qcPath = @"\spcwizard";
+    string qcFolder = @"\spcwizard";
 
     List<Rule> ruleList = new List<Rule>();
     List<string> modelList = new List<string>();
@@ -203,7 +203,7 @@ public class SPCWizard : MonoBehaviour
 
     string QCPath(string ruleName)
     {
-        return qcPath + @"\" + ruleName + ".qc";
+        return qcFolder + @"\" + ruleName + ".qc";
     }
 
     void OnSelectionChangedRuleList(List<object> selection)
@@ -265,15 +265,15 @@ public class SPCWizard : MonoBehaviour
     void AddModel()
     {
         Rule rule = ruleList[listviewRuleList.selectedIndex];
-        var qcContents = GetModelQCPaths();
+        var qcPaths = GetModelQCPaths();
 
         //return early if user closes window
-        if(qcContents.Count() == 0)
+        if(qcPaths.Count() == 0)
         {
             return;
         }
 
-        foreach (var qcPath in qcContents)
+        foreach (var qcPath in qcPaths)
         {
             var model = ReadQC(qcPath);
             rule.peers.Add(model.name);
@@ -317,7 +317,7 @@ public class SPCWizard : MonoBehaviour
 
         // Only paths made by QCPath follow a rename; a path loaded from a file under a different
         // folder stays as it is.
-        if (rule.qcpath.StartsWith(qcPath))
+        if (rule.qcpath.StartsWith(qcFolder))
         {
             rule.qcpath = QCPath(rule.name);
         }
