@@ -181,9 +181,7 @@ public class SPCWizard : MonoBehaviour
     {
         var extensions = new[] { new ExtensionFilter("Valve Material Type", "vmt") };
 
-        var paths = StandaloneFileBrowser.OpenFilePanel("Select all materials for this skin", cdmatAbs, extensions, true);
-
-        return paths;
+        return StandaloneFileBrowser.OpenFilePanel("Select all materials for this skin", cdmatAbs, extensions, true);
     }
 
     string GetSavePath()
@@ -197,8 +195,7 @@ public class SPCWizard : MonoBehaviour
 
     string ContentPath()
     {
-        var content = fieldGamePath.value + @"\..\..\content\csgo";
-        return content;
+        return fieldGamePath.value + @"\..\..\content\csgo";
     }
 
     string QCPath(string ruleName)
@@ -486,10 +483,10 @@ public class SPCWizard : MonoBehaviour
                     model.name = @"models\" + actualPath + ".mdl";
                     break;
                 case "$cdmaterials":
-                    model.cdmaterials = words[1].Replace("\"", "").Replace("/", @"\"); ;
+                    model.cdmaterials = words[1].Replace("\"", "").Replace("/", @"\");
                     break;
                 case "$surfaceprop":
-                    model.surfaceprop = words[1].Replace("\"", ""); ;
+                    model.surfaceprop = words[1].Replace("\"", "");
                     break;
             }
         }
