@@ -3,17 +3,17 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// One test for each job of the wizard, run through the start as a user would: actions and panel answers
+// One test for each task of the wizard, run through the start as a user would: actions and panel answers
 // on standard input, the screen it prints and the files it writes read back. Console input is shared, so
 // the tests stay in this one class, which xunit runs one test at a time.
-public class JobTests : IDisposable
+public class WizardTests : IDisposable
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     readonly string game;
     readonly string rules;
     string output;
 
-    public JobTests()
+    public WizardTests()
     {
         game = dir + "/game/csgo";
         rules = game + "/scripts/hammer/spcombinerules";
